@@ -1,0 +1,7 @@
+namespace DotnetFtpDeploy.Configuration;
+
+internal enum NonInteractiveHandling
+{
+    Keep = 1,
+    Delete = 2,
+}

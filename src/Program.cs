@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json.Linq;
+
+namespace DotnetFtpDeploy
+{
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            // The exit code returned by FtpDeploy.Execute becomes the process exit code.
+            return new FtpDeploy().Execute(args);
+        }
+    }
+
+    class FileEntry
+    {
+        public string Name { get; set; }
+        public long Size { get; set; }
+        /// <summary>
+        /// Kept in UTC for comparing change times with the remote copy.
+        /// </summary>
+        public DateTime LastWriteTimeUtc { get; set; }
+    }
+}
