@@ -418,11 +418,11 @@ namespace DotnetFtpDeploy
         {
             var port = _activeProfile.Port > 0 ? _activeProfile.Port : 21;
             return new FtpConnection(
-                hostname: _activeProfile.HostName!,
+                hostName: _activeProfile.HostName!,
                 port: port,
-                username: _activeProfile.UserName!,
+                userName: _activeProfile.UserName!,
                 password: _activeProfile.Password!,
-                secure: !_activeProfile.Insecure,
+                enableSsl: !_activeProfile.Insecure,
                 ignoreCertificateErrors: _activeProfile.IgnoreCertificateErrors);
         }
 
