@@ -740,7 +740,7 @@ namespace DotnetFtpDeploy
             var remoteFilePath = file.Name;
             using (var fileStream = File.OpenRead(Path.Combine(localPath, file.Name)))
             {
-                client.UploadFile(fileStream, remoteFilePath, offset =>
+                client.UploadFile(fileStream, remoteFilePath, file.LastWriteTimeUtc, offset =>
                 {
                     lock (_console)
                     {

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
+using FluentFTP;
+using FluentFTP.Exceptions;
 
 namespace DotnetFtpDeploy.Helpers;
 
@@ -31,48 +33,46 @@ internal sealed class FtpConnection : IDisposable
 
     public void Connect()
     {
-        using var response = (FtpWebResponse)CreateRequest("/", WebRequestMethods.Ftp.ListDirectory).GetResponse();
-        using var reader = new StreamReader(response.GetResponseStream()!);
         // kontrola dostupnosti serva jako pripojeni
-        reader.ReadToEnd();
+        using var client = CreateClient();
     }
 
     public void ChangeDirectory(string path)
     {
         var resolved = ResolveRemotePath(path);
-        using var response = (FtpWebResponse)CreateRequest(resolved, WebRequestMethods.Ftp.ListDirectory).GetResponse();
-        using var reader = new StreamReader(response.GetResponseStream()!);
-        reader.ReadToEnd();
+        using var client = CreateClient();
+        client.SetWorkingDirectory(resolved);
         _workingDirectory = resolved;
     }
 
     public IEnumerable<FtpEntry> ListDirectory(string path)
     {
         var entries = new List<FtpEntry>();
-        using var response = (FtpWebResponse)CreateRequest(path, WebRequestMethods.Ftp.ListDirectoryDetails).GetResponse();
-        using var reader = new StreamReader(response.GetResponseStream()!);
-        string? line;
-        while ((line = reader.ReadLine()) is not null)
+        using var client = CreateClient();
+        foreach (var item in client.GetListing(ResolveRemotePath(path)))
         {
-            var entry = ParseEntry(line);
-            if (entry is not null)
-                entries.Add(entry);
+            entries.Add(new FtpEntry
+            {
+                Name = item.Name,
+                IsDirectory = item.Type == FtpObjectType.Directory,
+                Length = item.Size,
+                LastWriteTimeUtc = item.Modified
+            });
         }
         return entries;
     }
 
     public void CreateDirectory(string path)
     {
-        using var response = (FtpWebResponse)CreateRequest(path, WebRequestMethods.Ftp.MakeDirectory).GetResponse();
+        using var client = CreateClient();
+        client.CreateDirectory(ResolveRemotePath(path));
     }
 
-    public void UploadFile(Stream stream, string remotePath, Action<long>? progressCallback)
+    public void UploadFile(Stream stream, string remotePath, DateTime lastWriteTimeUtc, Action<long>? progressCallback)
     {
-        var request = CreateRequest(remotePath, WebRequestMethods.Ftp.UploadFile);
-        request.UseBinary = true;
-        request.ContentLength = stream.Length;
-
-        using var requestStream = request.GetRequestStream();
+        var resolved = ResolveRemotePath(remotePath);
+        using var client = CreateClient();
+        var requestStream = client.OpenWrite(resolved, FtpDataType.Binary, false);
         var buffer = new byte[81920];
         long totalBytes = 0;
 
@@ -84,49 +84,47 @@ internal sealed class FtpConnection : IDisposable
             progressCallback?.Invoke(totalBytes);
         }
 
-        using var response = (FtpWebResponse)request.GetResponse();
+        requestStream.Dispose();
+        var reply = client.GetReply();
+        if (!reply.Success)
+            throw new FtpCommandException(reply);
+        client.SetModifiedTime(resolved, lastWriteTimeUtc);
     }
 
     public void DeleteFile(string path)
     {
-        using var response = (FtpWebResponse)CreateRequest(path, WebRequestMethods.Ftp.DeleteFile).GetResponse();
+        using var client = CreateClient();
+        client.DeleteFile(ResolveRemotePath(path));
     }
 
     public void DeleteDirectory(string path)
     {
-        using var response = (FtpWebResponse)CreateRequest(path, WebRequestMethods.Ftp.RemoveDirectory).GetResponse();
+        using var client = CreateClient();
+        // RMD alone: the client's DeleteDirectory would also delete what is still inside
+        var reply = client.Execute("RMD " + ResolveRemotePath(path));
+        if (!reply.Success)
+            throw new FtpCommandException(reply);
     }
 
     public void Dispose()
     {
     }
 
-    private FtpWebRequest CreateRequest(string remotePath, string method)
+    private FtpClient CreateClient()
     {
-        var uriText = BuildUri(remotePath);
-        var request = (FtpWebRequest)WebRequest.Create(uriText);
-        request.Method = method;
-        request.Credentials = new NetworkCredential(_userName, _password);
-        request.UseBinary = true;
-        request.UsePassive = true;
-        request.KeepAlive = false;
-        request.EnableSsl = _enableSsl;
-        if (_ignoreCertificateErrors)
+        var client = new FtpClient(_hostName, _userName, _password, _port);
+        client.Config.EncryptionMode = _enableSsl ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
+        client.Config.ValidateAnyCertificate = _ignoreCertificateErrors;
+        try
         {
-            ServicePointManager.ServerCertificateValidationCallback = (_, __, ___, ____) => true;
+            client.Connect();
         }
-        return request;
-    }
-
-    private Uri BuildUri(string remotePath)
-    {
-        var path = ResolveRemotePath(remotePath);
-        var host = _hostName;
-        if (!string.IsNullOrEmpty(_hostName) && _hostName.IndexOf(':') >=0 && !_hostName.StartsWith("[", StringComparison.Ordinal))
+        catch
         {
-            host = "[" + _hostName + "]";
+            client.Dispose();
+            throw;
         }
-        return new Uri($"ftp://{host}:{_port}{path}");
+        return client;
     }
 
     private string ResolveRemotePath(string? remotePath)
@@ -170,49 +168,6 @@ internal sealed class FtpConnection : IDisposable
             normalized = normalized.Substring(0, normalized.Length - 1);
 
         return normalized;
-    }
-
-    private static FtpEntry? ParseEntry(string? line)
-    {
-        if (string.IsNullOrWhiteSpace(line))
-            return null;
-
-        var trimmed = line.Trim();
-        if (trimmed.Length == 0)
-            return null;
-
-        if (trimmed == "." || trimmed == "..")
-            return null;
-
-        // Windows server: 01-15-24  10:30AM       <DIR>          FolderName
-        if (trimmed.IndexOf("<DIR>", StringComparison.OrdinalIgnoreCase) >= 0)
-        {
-            var namePart = trimmed.Substring(trimmed.LastIndexOf('>') + 1).Trim();
-            return new FtpEntry
-            {
-                Name = namePart,
-                IsDirectory = true
-            };
-        }
-
-        // Common Unix listing: drwxr-xr-x    2 user     group        4096 Jan 01 12:00 folder
-        var parts = trimmed.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length >= 9 && parts[0].StartsWith("d", StringComparison.OrdinalIgnoreCase))
-        {
-            return new FtpEntry
-            {
-                Name = parts[^1],
-                IsDirectory = true,
-                Length = 0
-            };
-        }
-
-        return new FtpEntry
-        {
-            Name = parts[^1],
-            IsDirectory = false,
-            Length = 0
-        };
     }
 }
 
