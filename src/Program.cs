@@ -1,8 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using Newtonsoft.Json.Linq;
 
 namespace DotnetFtpDeploy
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Security;
 using FluentFTP;
 using FluentFTP.Exceptions;
 
