@@ -248,7 +248,7 @@ namespace DotnetFtpDeploy
 
             if (_cmdParams.HasFlag(CommandLineParams.Verbose))
             {
-                _cmdParams = _cmdParams & ~CommandLineParams.Quiet;
+                _cmdParams &= ~CommandLineParams.Quiet;
             }
         }
 
@@ -279,7 +279,7 @@ namespace DotnetFtpDeploy
             }
             else
             {
-                var path = Path.Combine("ftpDeploy.json");
+                var path = "ftpDeploy.json";
                 if (File.Exists(path))
                 {
                     _configFileName = path;
@@ -737,10 +737,9 @@ namespace DotnetFtpDeploy
             }
 
             long lastUploadedSize = 0;
-            var remoteFilePath = file.Name;
             using (var fileStream = File.OpenRead(Path.Combine(localPath, file.Name)))
             {
-                client.UploadFile(fileStream, remoteFilePath, file.LastWriteTimeUtc, offset =>
+                client.UploadFile(fileStream, file.Name, file.LastWriteTimeUtc, offset =>
                 {
                     lock (_console)
                     {
@@ -872,9 +871,8 @@ namespace DotnetFtpDeploy
                     if (_uploadCurrentSize > 0 && _uploadTotalSize > 0
                         && _uploadCurrentSize > (_uploadTotalSize / 50))
                     {
-                        var now = DateTime.UtcNow;
                         var percent = _uploadCurrentSize * 100.0 / _uploadTotalSize;
-                        var elapsed = TimeSpan.FromSeconds((now - _uploadStartTime).TotalSeconds);
+                        var elapsed = DateTime.UtcNow - _uploadStartTime;
                         var time = elapsed.ToString(@"hh\:mm\:ss");
 
                         _console.WriteProgress(
