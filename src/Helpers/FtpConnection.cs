@@ -31,7 +31,7 @@ internal sealed class FtpConnection : IDisposable
 
     public void Connect()
     {
-        // kontrola dostupnosti serva jako pripojeni
+        // Opening a connection checks that the server is reachable
         using var client = CreateClient();
     }
 
